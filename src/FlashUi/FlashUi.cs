@@ -15,7 +15,7 @@ namespace MelviRo.FlashUi {
         private readonly List<Action> theme = new List<Action>();
         private readonly List<Action> sizing = new List<Action>();
         public Workspace(Func<Palette> colors) { Colors = colors; }
-        public Font Font(float px, bool bold, bool mono) {
+        public Font Font(float px, bool bold = false, bool mono = false) {
             // Size is rounded to the nearest half pixel and never drops below 11 scaled pixels, so
             // at scale 1.25 a 13 px request gives round(32.5)/2 = 16.5.
             float size = (float)Math.Round(px * Scale * 2.0) / 2f; size = Math.Max(11F * Scale, size);

@@ -41,10 +41,9 @@ namespace MelviRo.Adapter411.Catalog
         /// </summary>
         public static CatalogResult Scan(string windowsDirectory)
         {
-            CatalogResult r = new CatalogResult { WindowsDirectory = Path.GetFullPath(windowsDirectory) };
-            r.RegistrationPath = Path.Combine(r.WindowsDirectory, "RP121032.ini");
+            CatalogResult r = new CatalogResult { WindowsDirectory = windowsDirectory };
             Ini root;
-            try { root = Ini.Read(r.RegistrationPath, r.Warnings); }
+            try { r.WindowsDirectory = Path.GetFullPath(windowsDirectory); r.RegistrationPath = Path.Combine(r.WindowsDirectory, "RP121032.ini"); root = Ini.Read(r.RegistrationPath, r.Warnings); }
             catch (Exception e) { r.Warnings.Add("Không đọc được RP121032.ini: " + e.Message); return r; }
             string list = root.Get("RP1210Support", "APIImplementations");
             if (string.IsNullOrWhiteSpace(list)) { r.Warnings.Add("Thiếu [RP1210Support] APIImplementations."); return r; }

@@ -251,7 +251,7 @@ namespace MelviRo.Maxxforce.Renrimex {
                 if (frame.Mid == Mid) target.Heard = true;
                 // Frames from other MIDs, empty frames and programming frames are skipped for
                 // identity parsing.
-                if (frame.Mid != Mid || frame.Data.Length == 0 || frame.Data[0] == Pid) continue;
+                if (frame.Mid != Mid || frame.Data.Length == 0 || frame.Data[0] == Rp1210J1708Channel.Pid) continue;
                 int i = 0;
                 while (i < frame.Data.Length) {
                     int pid = frame.Data[i++];

@@ -87,7 +87,7 @@ namespace MelviRo.Maxxforce.Renrimex
             try { api = apiFactory(a.DllPath); }
             catch (Exception ex)
             {
-                attempts.Add(new { Адapter = a.ToString(), Protocol = proto, Error = ex.Message });
+                attempts.Add(new { Adapter = a.ToString(), Protocol = proto, Error = ex.Message });
                 journal.Note("driver-load", a + ": " + ex);
                 o.Log.Add("✖ " + a + ": cannot load driver — " + ex.Message);
                 o.Tried.Add(a.Name + " (driver error)");
@@ -102,7 +102,7 @@ namespace MelviRo.Maxxforce.Renrimex
                 // The adapter and protocol are recorded before identification, so ConnectSummary
                 // treats this as "opened" even when the J1708 read fails.
                 o.Adapter = a; o.Protocol = proto;
-                attempts.Add(new { Адapter = a.ToString(), Protocol = proto, J1708Protocol = ch, DurationMs = sw.ElapsedMilliseconds });
+                attempts.Add(new { Adapter = a.ToString(), Protocol = proto, J1708Protocol = ch, DurationMs = sw.ElapsedMilliseconds });
                 o.Log.Add("Opening " + a + " · " + ch + (proto == "ATAHS" ? " (ATAHS selected)" : " (ATA)") + ". Reading ECM identity using SAE J1587 requests; no programming commands.");
                 J1708Identity d;
                 try
@@ -127,7 +127,7 @@ namespace MelviRo.Maxxforce.Renrimex
             }
             catch (Rp1210ConnectException rx)
             {
-                attempts.Add(new { Adapter = a.ToString(), Protocol = proto, Код = rx.Code, DurationMs = sw.ElapsedMilliseconds, Message = rx.Message });
+                attempts.Add(new { Adapter = a.ToString(), Protocol = proto, Code = rx.Code, DurationMs = sw.ElapsedMilliseconds, Message = rx.Message });
                 o.Log.Add("✖ " + a + " · " + proto + ": " + rx.Message + " (" + sw.ElapsedMilliseconds + " ms)");
                 o.Tried.Add(a.Name + " (" + Math.Abs(rx.Code) + ")");
                 o.LastFailure = rx.Message;
