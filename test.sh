@@ -3,7 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/MelviRo.Maxxforce.Tests.csproj -nologo -v q
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
 MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Debug/net48/MelviRo.Maxxforce.Tests.dll -noshadow -xml tests/bin/results.xml "$@"
 code=$?
