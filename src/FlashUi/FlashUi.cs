@@ -18,7 +18,7 @@ namespace MelviRo.FlashUi {
         public Font Font(float px, bool bold = false, bool mono = false) {
             // Size is rounded to the nearest half pixel and never drops below 11 scaled pixels, so
             // at scale 1.25 a 13 px request gives round(32.5)/2 = 16.5.
-            float size = (float)Math.Round(px * Scale * 2.0) / 2f; size = Math.Max(11F * Scale, size);
+            float size = (float)Math.Round(px * Scale * 2.0, MidpointRounding.AwayFromZero) / 2f; size = Math.Max(11F * Scale, size);
             // Fonts are cached by size, weight and family so repeated sizing passes reuse one
             // instance; all cached fonts are released in Dispose.
             Font font = fonts.Find(x => Math.Abs(x.Size - size) < 0.01 && x.Bold == bold && x.FontFamily.Name == (mono ? "Consolas" : "Segoe UI"));
