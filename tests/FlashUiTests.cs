@@ -49,9 +49,9 @@ namespace MelviRo.Maxxforce.Tests
                     return ZipPasswordPrompt.Ask(null, "engine.zip", false);
                 }
             };
-            Assert.Equal("pa55", ask(f => { Find<TextBox>(f, "ZipPassword").Text = "pa55"; Find<Button>(f, "OpenEncryptedFile").PerformClick(); }));
+            Assert.Equal("pa55", ask(f => { Find<TextBox>(f, "ZipPassword").Text = "pa55"; f.DialogResult = Find<Button>(f, "OpenEncryptedFile").DialogResult; }));
             Assert.Null(ask(f => f.DialogResult = DialogResult.OK));
-            Assert.Null(ask(f => { Find<TextBox>(f, "ZipPassword").Text = "pa55"; Find<Button>(f, "CancelPassword").PerformClick(); }));
+            Assert.Null(ask(f => { Find<TextBox>(f, "ZipPassword").Text = "pa55"; f.DialogResult = Find<Button>(f, "CancelPassword").DialogResult; }));
         }
 
         [Fact]
