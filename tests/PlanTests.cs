@@ -57,6 +57,75 @@ namespace MelviRo.Maxxforce.Tests
             Assert.Equal("InvalidZipOrPassword", Code(() => PreflightValidator.ReadSingleZipImage(junk, null, 1 << 20)));
         }
 
+        static void Be32(byte[] b, int at, uint v) { b[at] = (byte)(v >> 24); b[at + 1] = (byte)(v >> 16); b[at + 2] = (byte)(v >> 8); b[at + 3] = (byte)v; }
+
+        [Fact]
+        public void RenrimexPlanTakesTheProfileRangesAndChecksTheSidChecksum()
+        {
+            byte[] nav = TestFiles.RenrimexImage("S4I6");
+            // One SID descriptor: seed 0, stored CRC, one range 0x850100-0x8501FF, sentinel.
+            Be32(nav, 0x850000, 0); Be32(nav, 0x850008, 1); Be32(nav, 0x85000C, 0x850100); Be32(nav, 0x850010, 0x8501FF); Be32(nav, 0x850014, 0xFFFFFFFF);
+            Be32(nav, 0x850004, SidChecksum.Crc(nav, 0x850100, 0x8501FF, 0));
+            string path = Path.Combine(dir, "s4i6.nav");
+            File.WriteAllBytes(path, nav);
+            string sha = EnginePackage.Hash(nav);
+
+            FlashImage plan = FlashImage.Load(path, sha);
+            Assert.Equal("S4I6", plan.Module.Name);
+            Assert.Equal(new[] { "STRATEGY", "CALIBRATION" }, plan.AreaNames);
+            Assert.Equal(new[] { 0x20000, 0x840000 }, plan.Areas.Select(a => a.Segments.Single().Start));
+            Assert.Equal(0x7E0000 + 0x40000, plan.TotalBytes);
+            Assert.Equal(sha, plan.SHA256);
+            Assert.True(plan.Checksum.Count == 1 && plan.Checksum.AllOk);
+            Assert.Throws<InvalidDataException>(() => FlashImage.Load(path, EnginePackage.Hash(new byte[1])));
+
+            FlashImage cal = plan.WithAreas(new[] { "CALIBRATION" });
+            Assert.Equal(new[] { "STRATEGY" }, cal.SkippedAreas);
+            Assert.Equal(0x40000, cal.TotalBytes);
+            Assert.Equal(sha, cal.Reload().SHA256);
+            Assert.Equal(new[] { "STRATEGY" }, cal.Reload().SkippedAreas);
+
+            nav[0x850150] ^= 1;
+            File.WriteAllBytes(path, nav);
+            Assert.Throws<InvalidDataException>(() => cal.Reload());
+            Assert.False(FlashImage.Load(path, EnginePackage.Hash(nav)).Checksum.AllOk);
+        }
+
+        [Fact]
+        public void Edc7PlanHasThreeAreasAndNoSidReport()
+        {
+            string path = Path.Combine(dir, "edc7.bin");
+            File.WriteAllBytes(path, TestFiles.Edc7Image());
+            FlashImage plan = FlashImage.Load(path, EnginePackage.Hash(File.ReadAllBytes(path)));
+            Assert.Equal("EDC7", plan.Module.Name);
+            Assert.Equal("PA + STR + CAL", FlashImage.AreaLabel(plan.AreaNames));
+            Assert.Equal(0x8000, plan.Areas[0].Segments[0].Start);
+            Assert.Equal(0x200000 - 0x8000, plan.TotalBytes);
+            Assert.Null(plan.Checksum);
+
+            string junk = Path.Combine(dir, "junk.bin");
+            File.WriteAllBytes(junk, new byte[4096]);
+            Assert.Throws<InvalidDataException>(() => FlashImage.Load(junk, EnginePackage.Hash(new byte[4096])));
+        }
+
+        [Fact]
+        public void ZipPlanIsBoundToItsArchive()
+        {
+            string zipPath = Path.Combine(dir, "edc7.zip");
+            using (var zip = new ZipFile { Password = "pw" }) { zip.AddEntry("edc7.bin", TestFiles.Edc7Image()); zip.Save(zipPath); }
+            ZipImageData data = PreflightValidator.ReadSingleZipImage(zipPath, "pw", 33554432L);
+
+            FlashImage plan = FlashImage.Create(Path.GetFullPath(zipPath), data.Bytes);
+            plan.BindZip(data);
+            Assert.Equal("EDC7", plan.Module.Name);
+            Assert.Equal("edc7.bin", plan.InputName);
+            Assert.Equal(EnginePackage.Hash(File.ReadAllBytes(zipPath)), plan.ArchiveSha256);
+            Assert.Equal(plan.SHA256, plan.Reload().SHA256);
+
+            using (var zip = new ZipFile { Password = "pw" }) { zip.AddEntry("edc7.bin", TestFiles.Edc7Image("P0000000")); zip.Save(zipPath); }
+            Assert.Throws<InvalidDataException>(() => plan.Reload());
+        }
+
         [Fact]
         public void TprogProfilePlanFromBinSelectsAreasAndKeepsItsHash()
         {
