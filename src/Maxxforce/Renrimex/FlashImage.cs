@@ -65,7 +65,8 @@ namespace MelviRo.Maxxforce.Renrimex
             string full = Path.GetFullPath(path);
             byte[] bytes = File.ReadAllBytes(full);
             RecognitionResult recognition = FileRecognizer.InspectBytes(full, bytes, null, false);
-            string hash = recognition.File != null && recognition.File.SHA256 != null ? recognition.File.SHA256 : EnginePackage.Hash(bytes);
+            // The recognizer hashes the bytes it was given; that hash must be the one the caller knows.
+            string hash = recognition.File.SHA256;
             if (!string.Equals(hash, sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("File đã đổi sau khi nhận dạng (SHA-256 khác). Chọn lại file.");
             return Build(full, bytes, recognition, hash);
@@ -75,7 +76,7 @@ namespace MelviRo.Maxxforce.Renrimex
         internal static FlashImage Create(string fullPath, byte[] bytes)
         {
             RecognitionResult recognition = FileRecognizer.InspectBytes(fullPath, bytes, null, false);
-            return Build(fullPath, bytes, recognition, recognition.File != null && recognition.File.SHA256 != null ? recognition.File.SHA256 : EnginePackage.Hash(bytes));
+            return Build(fullPath, bytes, recognition, recognition.File.SHA256);
         }
 
         private static FlashImage Build(string path, byte[] bytes, RecognitionResult recognition, string sha256)
