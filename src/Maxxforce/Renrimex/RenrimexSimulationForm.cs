@@ -42,7 +42,7 @@ namespace MelviRo.Maxxforce.Renrimex {
    durable.Clear();Cursor=Cursors.WaitCursor;
    try{var ecm=new OfflineEcmBus(image,(EcmScenario)Math.Max(0,scenario.SelectedIndex));last=new RenrimexSession(image,new SimulationProgrammingBus(ecm),CancellationToken.None,(name,value)=>durable[name]=value).Run();}
    finally{Cursor=Cursors.Default;}
-   events.VirtualListSize=last.Events.Count;progress.Value=Math.Min(progress.Maximum,last.AcknowledgedBytes);
+   events.VirtualListSize=last.Events.Count;if(last.Events.Count>0)events.EnsureVisible(last.Events.Count-1);progress.Value=Math.Min(progress.Maximum,last.AcknowledgedBytes);
    status.ForeColor=last.Status=="SIMULATION_VERIFIED"?Blue:Amber;
    status.Text=last.Status+" · "+ScenarioText[(int)Enum.Parse(typeof(EcmScenario),last.Scenario)]+" · ACK "+last.AcknowledgedBytes.ToString("N0")+" / "+image.TotalBytes.ToString("N0")+" byte · khớp bộ nhớ "+last.VerifiedBytes.ToString("N0")+" · bỏ qua "+last.IgnoredReplies+" phản hồi · vùng xong "+last.CompletedAreas+" · erase "+(last.EraseAttempted?"đã chạy":"chưa chạy")+(last.EcmSerialHex==null?"":" · serial "+last.EcmSerialHex)+(last.Failure==null?"":"\n"+last.Failure);
    save.Enabled=true;return last;
