@@ -49,7 +49,7 @@ namespace MelviRo.Maxxforce.Renrimex {
     }
     public sealed class ClassicParts {
         public ComboBox Adapter, Protocol, EcmType;
-        public Button Rescan, CheckAdapter, LoadFile, OpenZip, Identify, Flash, Export, Modules;
+        public Button Rescan, CheckAdapter, LoadFile, OpenZip, Identify, Flash, Export, Modules, Simulate;
         public Control File;
         public TextBox ZipPassword, Log;
         public CheckBox Pa, Str, Cal, Recovery, Ready, Parse;

@@ -39,7 +39,7 @@ internal sealed partial class VehicleTestForm : Form {
   // The previous layout's controls are hidden, and only the controls in 'used' are shown again.
   foreach(Control old in Controls)old.Visible=false;
   AutoScaleMode=AutoScaleMode.None; HookEcmType();
-  Control[] used=new Control[]{ecmType,adapter,protocol,scan,connect,file,pick,openZip,zipPassword,read,areaPa,areaStr,areaCal,parse,recovery,ready,flash,state,detail,export,modules};
+  Control[] used=new Control[]{ecmType,adapter,protocol,scan,connect,file,pick,openZip,zipPassword,read,areaPa,areaStr,areaCal,parse,recovery,ready,flash,state,detail,export,modules,simulate};
   // Each control is detached from its old parent so it can be placed on the new surface with fill
   // docking.
   foreach(Control c in used){ if(c.Parent!=null)c.Parent.Controls.Remove(c); c.Visible=true; c.Dock=DockStyle.Fill; c.MinimumSize=Size.Empty; c.Margin=Padding.Empty; }
@@ -48,7 +48,7 @@ internal sealed partial class VehicleTestForm : Form {
   CheckBox[] checksAll=new CheckBox[]{areaPa,areaStr,areaCal,parse,recovery,ready};
   foreach(CheckBox c in checksAll)c.AutoSize=false;
   MxTexts();
-  MxParts=new ClassicParts{EcmType=ecmType,Adapter=adapter,Protocol=protocol,Rescan=scan,CheckAdapter=connect,LoadFile=pick,OpenZip=openZip,Identify=read,Flash=flash,Export=export,Modules=modules,File=file,ZipPassword=zipPassword,Log=detail,
+  MxParts=new ClassicParts{EcmType=ecmType,Adapter=adapter,Protocol=protocol,Rescan=scan,CheckAdapter=connect,LoadFile=pick,OpenZip=openZip,Identify=read,Flash=flash,Export=export,Modules=modules,Simulate=simulate,File=file,ZipPassword=zipPassword,Log=detail,
    Pa=areaPa,Str=areaStr,Cal=areaCal,Parse=parse,Recovery=recovery,Ready=ready,State=state,
    Progress=delegate{return progress.Value;},Busy=delegate{return busy;},
    ShowRecovery=delegate{return RecoveryPossible || recovery.Checked;},Message=MxMessage,MessageTone=MxMessageTone,
