@@ -19,19 +19,8 @@ namespace MelviRo.Maxxforce.Renrimex
         public string Reason { get; private set; }
         public bool CanCorrect { get; private set; }
 
-        /// <summary>The bytes of a BIN / NAV on disk, at most 32 MiB like a ZIP entry.</summary>
-        internal static byte[] ReadRaw(string path)
-        {
-            using (FileStream stream = new FileStream(Path.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.Read))
-            {
-                if (stream.Length < 1 || stream.Length > 33554432L) throw new InvalidDataException("Only memory images of 1 byte to 32 MiB are read.");
-                byte[] bytes = new byte[(int)stream.Length];
-                int offset = 0, read;
-                while (offset < bytes.Length && (read = stream.Read(bytes, offset, bytes.Length - offset)) > 0) offset += read;
-                if (offset != bytes.Length) throw new EndOfStreamException();
-                return bytes;
-            }
-        }
+        /// <summary>The bytes of a BIN / NAV on disk, read as the panel reads a memory image (at most 32 MiB).</summary>
+        internal static byte[] ReadRaw(string path) { return VehicleTestForm.ReadImage(path); }
 
         /// <summary>SHA-256 of the file as it is on disk (for a ZIP: the container), in EnginePackage.Hash form.</summary>
         internal static string HashFile(string path)

@@ -431,7 +431,7 @@ namespace MelviRo.Maxxforce.Renrimex
             // it.
             OfferClassicCorrection(false);
         }
-        private static byte[] ReadImage(string path)
+        internal static byte[] ReadImage(string path)
         {
             using (var stream = new FileStream(Path.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.Read))
             {
