@@ -51,11 +51,7 @@ namespace MelviRo.Maxxforce
             if (bytes == null || bytes.Length == 0 || bytes.Length > MaxBytes) throw new InvalidDataException("File rỗng hoặc lớn hơn giới hạn đọc 128 MB của bộ chuẩn bị.");
             string full = Path.GetFullPath(path), name = string.IsNullOrEmpty(entryName) ? Path.GetFileName(full) : entryName;
             var file = new BinRecord { Path = full, Name = name, Bytes = bytes.Length, SHA256 = EnginePackage.Hash(bytes) };
-            // Content recognizers that name a calibration code are cross-checked with the code
-            // library; the library's own results already carry its source.
-            RecognitionResult result = NavCatalog.Recognize(bytes) ?? ReferenceRecognizer.Recognize(bytes) ?? Edc7Images.Recognize(bytes);
-            if (result != null) CodeLibrary.Annotate(result);
-            else result = CodeLibrary.Recognize(bytes);
+            RecognitionResult result = Recognize(bytes);
             if (result == null)
             {
                 if (requireRecognition) throw new InvalidDataException("Nội dung file " + name + " không khớp bảng nhận dạng nào.");
@@ -64,6 +60,19 @@ namespace MelviRo.Maxxforce
             }
             if (result.FileKind == null) result.FileKind = Kind(name);
             result.File = file;
+            return result;
+        }
+
+        /// <summary>
+        /// The content recognizers in order; null when none of them recognises the bytes. Content
+        /// recognizers that name a calibration code are cross-checked with the code library; the
+        /// library's own results already carry its source.
+        /// </summary>
+        internal static RecognitionResult Recognize(byte[] bytes)
+        {
+            RecognitionResult result = NavCatalog.Recognize(bytes) ?? ReferenceRecognizer.Recognize(bytes) ?? Edc7Images.Recognize(bytes);
+            if (result != null) CodeLibrary.Annotate(result);
+            else result = CodeLibrary.Recognize(bytes);
             return result;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using Ionic.Zip;
 
 namespace MelviRo.Standalone.Preflight
@@ -36,8 +35,7 @@ namespace MelviRo.Standalone.Preflight
         internal static ZipImageData ReadSingleZipImage(string zipPath, string password, long maxBytes)
         {
             byte[] archive = File.ReadAllBytes(zipPath);
-            string archiveSha;
-            using (SHA256 sha = SHA256.Create()) archiveSha = BitConverter.ToString(sha.ComputeHash(archive)).Replace("-", "");
+            string archiveSha = MelviRo.Maxxforce.EnginePackage.Hash(archive);
             try
             {
                 using (ZipFile zip = ZipFile.Read(new MemoryStream(archive)))

@@ -34,8 +34,7 @@ namespace MelviRo.Maxxforce.Renrimex
 
         internal static MaxxFileInspection Analyze(byte[] payload)
         {
-            // The recognizers in FileRecognizer.InspectBytes's order; the payload has no path here.
-            RecognitionResult r = NavCatalog.Recognize(payload) ?? ReferenceRecognizer.Recognize(payload) ?? Edc7Images.Recognize(payload) ?? CodeLibrary.Recognize(payload);
+            RecognitionResult r = FileRecognizer.Recognize(payload);
             MaxxFileInspection result = new MaxxFileInspection
             {
                 Module = r == null ? null : r.RenrimexModule ?? r.HardwareFamily ?? r.ReferenceModule,

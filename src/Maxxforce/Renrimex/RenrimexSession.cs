@@ -59,7 +59,7 @@ namespace MelviRo.Maxxforce.Renrimex
         int TpTimeout { get { return image.Module.TpTimeout > 0 ? image.Module.TpTimeout : Default; } }
         int EraseTimeout { get { return image.Module.EraseTimeout > 0 ? image.Module.EraseTimeout : DefaultErase; } }
 
-        internal static string Hex(IEnumerable<byte> b) { return BitConverter.ToString(b.ToArray()).Replace("-", ""); }
+        internal static string Hex(IEnumerable<byte> b) { return Rp1210Channel.Hex(b.ToArray()); }
         static byte[] Be4(int v) { return new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }; }
 
         /// <summary>
