@@ -63,7 +63,7 @@ namespace MelviRo.Maxxforce.Renrimex
             }
         }
 
-        internal static string Normalize(string code) { return (code ?? "").Replace("-", "").Replace(" ", "").Trim().ToUpperInvariant(); }
+        internal static string Normalize(string code) { return MelviRo.Lic.MiroviaLic.ChuanHoaToken(code).ToUpperInvariant(); }
 
         internal static ActivationResult Kiem(string code, string machineCode, DateTime today)
         {
