@@ -41,6 +41,31 @@ namespace MelviRo.Maxxforce.Tests
         }
 
         [Fact]
+        public void StartWithAMissingFileShowsTheMessageAndOpensThePreview()
+        {
+            using (var dir = new TestFiles.TempFolder())
+            using (var t = new Timer { Interval = 50 })
+            {
+                string data = System.Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+                System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir.Path);
+                var seen = new List<string>();
+                // The message is modal and Main runs the window's loop: read and close each from the timer
+                // (Mono's message box is a form that keeps its text in msgbox_text).
+                t.Tick += delegate
+                {
+                    Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible);
+                    if (f != null) { seen.Add(f is Workbench ? "workbench" : Field<string>(f, "msgbox_text")); f.Close(); }
+                };
+                t.Start();
+                try { typeof(Workbench).Assembly.GetType("MelviRo.Maxxforce.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { Path.Combine(dir.Path, "missing.nav") } }); }
+                finally { System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+                Assert.Equal(2, seen.Count);
+                Assert.Contains("Không tìm thấy file missing.nav", seen[0]);
+                Assert.Equal("workbench", seen[1]);
+            }
+        }
+
+        [Fact]
         public void RecordIsRefusedOnceTheFileChangesAndSavedWhileItIsAsPicked()
         {
             using (var dir = new TestFiles.TempFolder())

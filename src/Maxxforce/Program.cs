@@ -7,5 +7,5 @@ static class Program {
  /// read-only preview of that file instead of the normal window.
  /// </summary>
  [STAThread]
- static void Main(string[] args){string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MelviRo","Maxxforce");Directory.CreateDirectory(root);Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);var form=new Workbench(root,args.Length>0);if(args.Length>0)form.PreviewFile(args[0]);Application.Run(form);}
+ static void Main(string[] args){string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MelviRo","Maxxforce");Directory.CreateDirectory(root);Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);var form=new Workbench(root,args.Length>0);if(args.Length>0)try{form.PreviewFile(args[0]);}catch(Exception ex){MessageBox.Show(form,ex.Message);}Application.Run(form);}
 }}
