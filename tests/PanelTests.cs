@@ -81,6 +81,9 @@ namespace MelviRo.Maxxforce.Tests
                 Assert.StartsWith("TProg 4.11 · CAN PGN 0xFFE9", h.Plan("Route"));
                 Assert.True(h.P.Str.Checked && h.P.Cal.Checked);
                 Assert.True(h.P.Simulate.Enabled);
+                h.P.Parse.Checked = true; Host.Pump();
+                CompareCard card = All<CompareCard>(h.Window).Single();
+                Assert.Superset(new HashSet<string> { "BIN name", "Parse" }, new HashSet<string>(card.Rows.Where(r => r.File != null && r.File() != null).Select(r => r.Caption)));
             }
         }
 

@@ -43,7 +43,7 @@ namespace MiroviaHost
             TableLayoutPanel zip = Columns(ui.Grid(2), 100, -100);
             zip.Controls.Add(ui.Input(p.ZipPassword), 0, 0); zip.Controls.Add(p.OpenZip, 1, 0);
             compare.Rows.Add(new CompareRow("ZIP password", null, null, null) { FileControl = zip });
-            foreach (string key in new[] { "File module", "ECM type", "Route", "Checksum", "Calibration", "Areas" }) { string k = key; compare.Rows.Add(new CompareRow(k, delegate { return PlanValue(p.Plan(), k); }, null, null)); }
+            foreach (string key in new[] { "File module", "ECM type", "Route", "Checksum", "Calibration", "Areas", "CRC (TProg)", "BIN name", "Parse" }) { string k = key; compare.Rows.Add(new CompareRow(k, delegate { return PlanValue(p.Plan(), k); }, null, null)); }
             compare.Rows.Add(new CompareRow("Note", p.PlanNote, null, null));
             Card ecmCard = ui.Card("", "");
             EcmPlaceholder placeholder = new EcmPlaceholder(ui, delegate { return p.Ecm().Count > 0; }, delegate { return p.Ecm().Count > 0 ? "The ECM fields are listed under ECM ON TRUCK." : p.EcmEmpty(); });
