@@ -70,7 +70,9 @@ namespace MelviRo.Maxxforce.Tests
             Assert.Null(one.SuggestedModule);
             Assert.Contains(one.Warnings, w => w.Contains("this file is"));
 
-            TestFiles.Ascii(b, 0x200, "PBL6A001");
+            TestFiles.Ascii(b, 0x200, "PBL6A0019");
+            Assert.Equal("library-code-match", Inspect("longer.bin", b).Code);
+            TestFiles.Ascii(b, 0x300, "PBL6A001");
             var two = Inspect("two.bin", b);
             Assert.Equal("library-code-conflict", two.Code);
             Assert.Null(two.CalibrationCode);

@@ -145,9 +145,10 @@ namespace MelviRo.Maxxforce
                 if (o > 0 && Alnum(b[o - 1])) continue;
                 int n = 0;
                 while (n < 8 && Alnum(b[o + n])) { buf[n] = (char)b[o + n]; n++; }
-                // A run shorter than 8 is skipped past; a run longer than 8 fails the lookup and
-                // its interior starts are rejected by the check above.
+                // A run shorter than 8 is skipped past; a run longer than 8 is not a code, and its
+                // interior starts are rejected by the check above.
                 if (n < 8) { o += n; continue; }
+                if (o + 8 < b.Length && Alnum(b[o + 8])) continue;
                 LibraryCode hit;
                 if (!ByCode.TryGetValue(new string(buf), out hit)) continue;
                 List<int> at;

@@ -117,9 +117,6 @@ namespace MelviRo.Maxxforce.Renrimex
             ok.Text = "GHI — tôi đã kiểm tra";
             ok.AutoSize = true;
             ok.Padding = new Padding(10, 4, 10, 4);
-            // Starts disabled so Enter through AcceptButton cannot confirm before the code is
-            // retyped.
-            ok.Enabled = false;
             ok.DialogResult = DialogResult.OK;
             ok.BackColor = Color.FromArgb(165, 69, 19);
             ok.ForeColor = Color.White;
@@ -131,6 +128,9 @@ namespace MelviRo.Maxxforce.Renrimex
                 ok.BackColor = ok.Enabled ? Color.FromArgb(165, 69, 19) : Color.FromArgb(219, 226, 232);
                 ok.ForeColor = ok.Enabled ? Color.White : Color.FromArgb(99, 113, 122);
             };
+            // Starts disabled so Enter through AcceptButton cannot confirm before the code is
+            // retyped.
+            ok.Enabled = false;
             // In a right-to-left flow the first control added sits rightmost, so OK ends up right
             // of Cancel.
             buttons.Controls.Add(ok);

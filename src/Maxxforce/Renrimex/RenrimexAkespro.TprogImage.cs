@@ -47,9 +47,8 @@ namespace MelviRo.Maxxforce.Renrimex
         {
             if (string.IsNullOrEmpty(name)) return false;
             var needle = Encoding.GetEncoding(1252).GetBytes(name);
-            // The strict < skips the start position where the name would end exactly at the last
-            // byte, so a name there is not found.
-            for (int i = 0; i < b.Length - needle.Length; i++)
+            // The <= includes the start position where the name ends exactly at the last byte.
+            for (int i = 0; i <= b.Length - needle.Length; i++)
             {
                 int j = 0; while (j < needle.Length && b[i + j] == needle[j]) j++;
                 if (j == needle.Length) return true;

@@ -25,7 +25,7 @@ namespace MelviRo.Maxxforce.Renrimex {
         /// Treats a name as legacy when it contains ISA, or COM followed directly by a digit.
         /// "COM3" matches; "COMBO" does not.
         /// </summary>
-        internal bool IsLegacyPort { get { string upper = (Name ?? "").ToUpperInvariant(); if (upper.Contains("ISA")) return true; int com = upper.IndexOf("COM", StringComparison.Ordinal); return com >= 0 && com + 3 < upper.Length && char.IsDigit(upper[com + 3]); } }
+        internal bool IsLegacyPort { get { string upper = (Name ?? "").ToUpperInvariant(); if (upper.Contains("ISA")) return true; for (int com = upper.IndexOf("COM", StringComparison.Ordinal); com >= 0; com = upper.IndexOf("COM", com + 3, StringComparison.Ordinal)) if (com + 3 < upper.Length && char.IsDigit(upper[com + 3])) return true; return false; } }
         internal bool IsRemote { get { return Api.Equals("HBLINK32", StringComparison.OrdinalIgnoreCase) || Vendor.IndexOf("HabaLink", StringComparison.OrdinalIgnoreCase) >= 0; } }
         /// <summary>
         /// Lower ranks are probed first: USB 0, other wired 1, Bluetooth 2, wireless 3. Bluetooth

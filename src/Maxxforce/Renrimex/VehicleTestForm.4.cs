@@ -196,9 +196,9 @@ namespace MelviRo.Maxxforce.Renrimex
             // assigned only when it differs, which avoids extra TextChanged and relayout.
             visualTimer.Tick += delegate { bool recoveryNow = RecoveryPossible || recovery.Checked; if (recoveryNow != recoveryShown) { recoveryShown = recoveryNow; fullNext = true; scale(); } string pickText = image == null && recognition == null ? "Select file…" : "Change…"; if (pick.Text != pickText) pick.Text = pickText; string readText = target == null ? "Read ECM" : "Read again"; if (read.Text != readText) read.Text = readText; status.RefreshIfChanged(); compare.RefreshIfChanged(); mini.RefreshIfChanged(); pick.Invalidate(); };
             visualTimer.Start(); surface.Disposed += delegate { visualTimer.Dispose(); };
-            // Ticking an area changes the sentence painted on the ready box, so that box must
-            // repaint too.
-            ready.CheckedChanged += delegate { ready.Invalidate(); }; foreach (CheckBox area in new CheckBox[] { areaPa, areaStr, areaCal }) area.CheckedChanged += delegate { ready.Invalidate(); };
+            // Ticking an area or the recovery box changes the sentence painted on the ready box, so
+            // that box must repaint too.
+            ready.CheckedChanged += delegate { ready.Invalidate(); }; foreach (CheckBox area in new CheckBox[] { areaPa, areaStr, areaCal, recovery }) area.CheckedChanged += delegate { ready.Invalidate(); };
         }
     }
 }
