@@ -191,7 +191,7 @@ namespace MelviRo.FlashUi {
         }
     }
 
-    // Draws the design's status chip with its tone dot and the next-action
+    // Draws the status chip with its tone dot and the next-action
     // line beneath it, both right-aligned.
     public sealed class StatusBlock : Control {
         readonly Workspace ui;
@@ -212,8 +212,8 @@ namespace MelviRo.FlashUi {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int tone = Tone != null ? Tone() : 0;
             string chip = Chip != null ? Chip() : "", next = Next != null ? Next() : "";
-            Font mono = ui.Font(12, true);
-            Size size = TextRenderer.MeasureText(g, chip, mono, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+            Font chipFont = ui.Font(12, true);
+            Size size = TextRenderer.MeasureText(g, chip, chipFont, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             // Chip width is the text plus 36 units for the dot and padding, capped at the control
             // width; it sits just above the vertical middle, and the next-action line sits below
             // it.
@@ -225,12 +225,12 @@ namespace MelviRo.FlashUi {
             Color dotColor = tone == 1 ? p.Accent : (tone >= 2 ? p.Warning : p.Muted);
             int d = (int)(8 * sc);
             using (SolidBrush b = new SolidBrush(dotColor)) g.FillEllipse(b, x + (int)(12 * sc), y + (h - d) / 2, d, d);
-            TextRenderer.DrawText(g, chip, mono, new Rectangle(x + (int)(26 * sc), y, Math.Max(1, w - (int)(30 * sc)), h), p.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, chip, chipFont, new Rectangle(x + (int)(26 * sc), y, Math.Max(1, w - (int)(30 * sc)), h), p.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             TextRenderer.DrawText(g, next, ui.Font(12, true), new Rectangle(0, Height / 2 + (int)(3 * sc), Width, (int)(20 * sc)), tone >= 2 ? p.Warning : p.Accent, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
         }
     }
 
-    // One row of the design's compare card: label, that ECM's file, its info.
+    // One row of the compare card: caption, file value, ECM value and mark.
     public sealed class CompareRow {
         public string Caption;
         public Func<string> File;
