@@ -113,7 +113,7 @@ namespace MelviRo.FlashUi
                 if (fileControl == null) continue;
                 // Row editors are parented lazily here, so a row added to Rows after construction
                 // is picked up on the next layout pass.
-                if (fileControl.Parent != (Control)this) Controls.Add(fileControl);
+                if (fileControl.Parent != this) Controls.Add(fileControl);
                 Rectangle b = new Rectangle(
                     CaptionWidth + (int)(14 * S), Head + i * RowHeight + (int)(3 * S),
                     Math.Max(1, col2 - (int)(26 * S)), Math.Max(1, RowHeight - (int)(6 * S)));
@@ -161,7 +161,6 @@ namespace MelviRo.FlashUi
                 // Grid lines are drawn with antialiasing off so 1px lines at integer positions
                 // stay sharp.
                 g.SmoothingMode = SmoothingMode.None;
-                // a 1px grid drawn without antialiasing.
                 using (Pen line = new Pen(p.Border))
                 {
                     g.DrawLine(line, 1, Head, Width - 2, Head);
