@@ -156,11 +156,11 @@ namespace MelviRo.Maxxforce
             if (!info.Exists || !info.Extension.Equals(".bin", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Chọn file BIN đang có trên máy.");
             // Limit is 128 MiB (134217728 bytes). Size is checked again on the open stream,
             // because the file can change between FileInfo and opening.
-            if (info.Length == 0 || info.Length > 134217728L) throw new InvalidDataException("File rỗng hoặc lớn hơn giới hạn đọc 128 MB của bộ chuẩn bị.");
+            if (info.Length == 0 || info.Length > FileRecognizer.MaxBytes) throw new InvalidDataException("File rỗng hoặc lớn hơn giới hạn đọc 128 MB của bộ chuẩn bị.");
             using (FileStream input = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var sha = System.Security.Cryptography.SHA256.Create())
             {
-                if (input.Length == 0 || input.Length > 134217728L) throw new InvalidDataException("File đã đổi hoặc vượt giới hạn đọc.");
+                if (input.Length == 0 || input.Length > FileRecognizer.MaxBytes) throw new InvalidDataException("File đã đổi hoặc vượt giới hạn đọc.");
                 // Hash is uppercase hex without dashes, 64 characters; ReviewCode compares it with
                 // ordinary string equality.
                 return new BinRecord { Path = info.FullName, Name = info.Name, Bytes = input.Length, SHA256 = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "") };

@@ -64,7 +64,7 @@ namespace MelviRo.Maxxforce.Capture {
                         }
                     }
                     // 512 MiB or more is reported as a possible size cap, not an error.
-                    var logLimitReached = copiedLogBytes >= 512L * 1024L * 1024L;
+                    var logLimitReached = copiedLogBytes >= RecorderCore.LogLimitBytes;
                     var status_txt = "MelviRo Session Recorder 0.1\r\n" +
                         "Mode: vendor RP1210 diagnostic log collection. No adapter connection is opened by this recorder.\r\n" +
                         "Log included in this ZIP: " + logIncluded + "\r\n" +
