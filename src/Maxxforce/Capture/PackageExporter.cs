@@ -65,7 +65,7 @@ namespace MelviRo.Maxxforce.Capture {
                     }
                     // 512 MiB or more is reported as a possible size cap, not an error.
                     var logLimitReached = copiedLogBytes >= RecorderCore.LogLimitBytes;
-                    var status_txt = "MelviRo Session Recorder 0.1\r\n" +
+                    var statusText = "MelviRo Session Recorder 0.1\r\n" +
                         "Mode: vendor RP1210 diagnostic log collection. No adapter connection is opened by this recorder.\r\n" +
                         "Log included in this ZIP: " + logIncluded + "\r\n" +
                         "Log bytes copied into this ZIP: " + copiedLogBytes + "\r\n" +
@@ -74,7 +74,7 @@ namespace MelviRo.Maxxforce.Capture {
                         ((logIncluded && copiedLogBytes > 0) ? "Inspect driver log content, timestamps, TX/RX and final response before drawing conclusions.\r\n" : "NO PROTOCOL EVIDENCE: no non-empty driver log was included.\r\n") +
                         (logLimitReached ? "POSSIBLY TRUNCATED: vendor logger may stop at the configured size cap.\r\n" : "") +
                         "Original INI and recovery journal remain in the local session directory and are not included.\r\nLogs can contain ECU identifiers, file paths and programming data. Review before sharing. Nothing is uploaded automatically.\r\nExcluded entries: " + string.Join("; ", excluded.ToArray()) + "\r\n";
-                    WriteEntry(zip, "CAPTURE-STATUS.txt", status_txt);
+                    WriteEntry(zip, "CAPTURE-STATUS.txt", statusText);
                     WriteEntry(zip, "SHA256SUMS.txt", sums.ToString());
                 }
                 // The rename runs only after the archive is disposed, so the central directory is
