@@ -88,7 +88,7 @@ namespace MelviRo.Maxxforce.Renrimex {
         /// on undecodable frames. Tolerated errors are counted in ToleratedReadErrors and bad
         /// frames in OddFrames. Any other negative code throws.
         /// </summary>
-        internal TpPacket Poll() { CheckOwner(); short n = api.Read(client, buffer); if (n == 0) return null; if (n < 0) { bool tolerable = TolerableRead(n); log.Record("RX_ERROR", new { code = n, tolerable, detail = api.Explain(n) }, true); if (tolerable) { ToleratedReadErrors++; return null; } throw new IOException("Đọc RP1210: " + api.Explain(n)); } log.Record("RX", new { code = n, frame = SafeHex(buffer.Take(Math.Min((int)n, buffer.Length)).ToArray(), 10) }); try { return Decode(buffer, n); } catch (InvalidDataException ex) { OddFrames++; log.Record("RX_ODD", new { code = n, detail = ex.Message }, true); return null; } }
+        internal TpPacket Poll() { CheckOwner(); short n = api.Read(client, buffer); if (n == 0) return null; if (n < 0) { bool tolerable = TolerableRead(n); log.Record("RX_ERROR", new { code = n, tolerable, detail = api.Explain(n) }, true); if (tolerable) { ToleratedReadErrors++; return null; } throw new IOException("Đọc RP1210: " + api.Explain(n)); } log.Record("RX", new { code = n, frame = SafeHex(buffer.Take(Math.Min(n, buffer.Length)).ToArray(), 10) }); try { return Decode(buffer, n); } catch (InvalidDataException ex) { OddFrames++; log.Record("RX_ODD", new { code = n, detail = ex.Message }, true); return null; } }
         /// <summary>
         /// Runs only once. api.Dispose always runs, even if Disconnect reports a non-zero code and
         /// this method then throws.

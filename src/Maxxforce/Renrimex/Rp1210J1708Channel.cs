@@ -67,7 +67,7 @@ namespace MelviRo.Maxxforce.Renrimex {
         internal static byte[] Encode(TpPacket p) {
             // The packet must come from MID 182 on PGN 5896, go to 0x80 or 0x8F, and carry 2..254
             // bytes, so the length always fits the single count byte.
-            if (p.Pgn != 5896 || p.Source != ToolMid
+            if (p.Pgn != TpWire.J1708Pgn || p.Source != ToolMid
                 || (p.Destination != 0x80 && p.Destination != 0x8F) || p.Length < 2 || p.Length > 254)
                 throw new System.IO.InvalidDataException("Khung J1708 ngoài giới hạn.");
             // Example: a 10-byte packet starting 0x81 is sent with count 255, not 10.
@@ -83,7 +83,7 @@ namespace MelviRo.Maxxforce.Renrimex {
             // the 3-byte header"; a frame with no payload is dropped.
             if (n == 255 || n > remain) n = remain;
             if (n < 1) return null;
-            return new TpPacket(5896, f.Mid, 0xF9, f.Data.Skip(3).Take(n).ToArray()); }
+            return new TpPacket(TpWire.J1708Pgn, f.Mid, 0xF9, f.Data.Skip(3).Take(n).ToArray()); }
         internal void Send(TpPacket p) {
             CheckOwner();
             var d = Encode(p);

@@ -77,7 +77,7 @@ namespace MelviRo.Maxxforce.Renrimex
             // Short ATA frames are two bytes, 6C then sub. Exit always sends 0x31 no matter what
             // EnterSub is.
             if (Short)
-                return new[] { (byte)0x6C, (byte)(enter ? EnterSub : 0x31) };
+                return new[] { RenrimexSession.Mode, enter ? EnterSub : RenrimexSession.ExitMode };
             var p = TpPackets.Mode(enter);
             // Overwrites the sub byte of the shared CAN packet so 1M and 500k use their own enter
             // code.

@@ -132,7 +132,7 @@ namespace MelviRo.Maxxforce.Renrimex {
             long start = Now, deadline = Now + 12000;
             long nextBurst = Now;
             while (Now < deadline) {
-                System.Threading.CancellationToken token = cancel; token.ThrowIfCancellationRequested();
+                cancel.ThrowIfCancellationRequested();
                 if (Now >= nextBurst) {
                     // Requests for NAME (60928) go to global 255, requests for engine speed
                     // (61444) go to 0, and the rest go to the target. The PGN is sent as three
