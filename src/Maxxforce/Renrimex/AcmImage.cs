@@ -60,8 +60,8 @@ namespace MelviRo.Maxxforce.Renrimex {
                 // Example: sum 0x3C requires checksum 0xC4.
                 int sum = len + (off >> 8) + (off & 0xFF) + rec;
                 for (int i = 0; i < len; i++) { data[i] = (byte)Hex2(l, 9 + 2 * i, line); sum += data[i]; }
-                int rec_sum = Hex2(l, 9 + 2 * len, line);
-                if (((sum + rec_sum) & 0xFF) != 0) throw Bad("checksum dòng " + line + " sai (0x" + rec_sum.ToString("X2") + ", cần 0x" + ((-sum) & 0xFF).ToString("X2") + ")");
+                int checksum = Hex2(l, 9 + 2 * len, line);
+                if (((sum + checksum) & 0xFF) != 0) throw Bad("checksum dòng " + line + " sai (0x" + checksum.ToString("X2") + ", cần 0x" + ((-sum) & 0xFF).ToString("X2") + ")");
                 recordCount++;
                 switch (rec) {
                     case 0:

@@ -234,14 +234,14 @@ namespace MelviRo.Maxxforce.Renrimex
                         int take = Math.Min(Block, seg.Length - off);
                         // The block sequence counter starts at 1 for each segment and wraps after
                         // 0xFF to 0x00 through the & 0xFF.
-                        byte[] col = new[] { (byte)0x36, (byte)((seq + 1) & 0xFF) }.Concat(seg.Copy(off, take)).ToArray();
+                        byte[] transfer = new[] { (byte)0x36, (byte)((seq + 1) & 0xFF) }.Concat(seg.Copy(off, take)).ToArray();
                         int nr = 0;
                         // Only NRC 0x71 resends the same block, at most NrcRetries times, 100 ms
                         // apart. Any other negative response, or a fourth 0x71, leaves the loop by
                         // throwing.
                         for (;;)
                         {
-                            try { Exchange("Transfer Data", col); break; }
+                            try { Exchange("Transfer Data", transfer); break; }
                             catch (UdsNegativeException nx) when (nx.Code == 0x71 && nr < NrcRetries) { Log("nrc-71", "ACM transferDataSuspended (0x71): gửi lại khối sau " + NrcRetryDelay + " ms như TProg."); bus.Delay(NrcRetryDelay); }
                             nr++;
                         }

@@ -148,7 +148,7 @@ namespace MelviRo.Maxxforce.Renrimex
         /// Apostrophes are not escaped, so this output is only valid inside double-quoted
         /// attributes and in element text. Non-ASCII characters become '?'.
         /// </summary>
-        static string X(string v)
+        static string Escape(string v)
         {
             if (v == null) return "";
             var sb = new StringBuilder();
@@ -181,10 +181,10 @@ namespace MelviRo.Maxxforce.Renrimex
         {
             var x = new StringBuilder();
             x.Append("<?xml version=\"1.0\"?>\n<Get>\n");
-            x.Append("<Program NAME=\"Mirovia\" VERSION=\"" + X(i.Reader) + "\" INITIALIZE=\"NO\" MODE=\"MANUAL\"\n  PORT=\"" + i.Port + "\" CABLE=\"DLL\" LIBRARY=\"" + X(i.Library) + "\" PROTOCOL=\"" + X(i.Protocol) + "\"\n\tSTART=\"" + X(i.StartLocal) + "\" END=\"" + X(i.EndLocal) + "\"/>\n");
+            x.Append("<Program NAME=\"Mirovia\" VERSION=\"" + Escape(i.Reader) + "\" INITIALIZE=\"NO\" MODE=\"MANUAL\"\n  PORT=\"" + i.Port + "\" CABLE=\"DLL\" LIBRARY=\"" + Escape(i.Library) + "\" PROTOCOL=\"" + Escape(i.Protocol) + "\"\n\tSTART=\"" + Escape(i.StartLocal) + "\" END=\"" + Escape(i.EndLocal) + "\"/>\n");
             x.Append("<!-- Read by Mirovia over J1939 (PP PGN 65501 / TP PGN 65502, ECM 0x00), read-only. Parameter lines keep the dlcGet layout: 128 254 <172 PP | 182 TP> <length> <reply bytes>. -->\n");
-            x.Append("<" + i.Element + " SERIALNO=\"" + X(i.Serial) + "\" PRODUCT-ID=\"" + X(i.ProductId) + "\"\n   STRTT=\"" + Num(i.StrTt) + "\" CALTT=\"" + Num(i.CalTt) + "\" STRCAL=\"" + X(i.StrCal) + "\"/>\n");
-            x.Append("<Vehicle VIN=\"" + X(i.Vin) + "\" />\n<Engine SERIALNO=\"" + X(i.EngineSerial) + "\" />\n<Parameter>\n");
+            x.Append("<" + i.Element + " SERIALNO=\"" + Escape(i.Serial) + "\" PRODUCT-ID=\"" + Escape(i.ProductId) + "\"\n   STRTT=\"" + Num(i.StrTt) + "\" CALTT=\"" + Num(i.CalTt) + "\" STRCAL=\"" + Escape(i.StrCal) + "\"/>\n");
+            x.Append("<Vehicle VIN=\"" + Escape(i.Vin) + "\" />\n<Engine SERIALNO=\"" + Escape(i.EngineSerial) + "\" />\n<Parameter>\n");
             foreach (var p in i.Parameters) x.Append(Line(172, p.ReplyHex) + "\n");
             // The identity reply is written last, tagged 182, after all the parameter lines tagged
             // 172.

@@ -295,12 +295,12 @@ namespace MelviRo.Maxxforce.Renrimex
             var module = Module(p);
             var plan = new List<PlannedArea>();
             var pa = module.Areas.FirstOrDefault(a => a.Name == "PROTECTIVE");
-            var paE = p.Pa == null ? new ImageSegment[0] : Segments(b, p.Pa, true, p.Fill, false, "PA");
+            var paSegments = p.Pa == null ? new ImageSegment[0] : Segments(b, p.Pa, true, p.Fill, false, "PA");
             // PA gets its own plan area only when it is selectable. Otherwise it is either merged
             // into STR on ATA or dropped.
-            if (pa != null && p.PaSelectable && paE.Length != 0) plan.Add(new PlannedArea(pa, paE));
+            if (pa != null && p.PaSelectable && paSegments.Length != 0) plan.Add(new PlannedArea(pa, paSegments));
             var str = Segments(b, p.Str, true, p.Fill, p.IdmSplit, "STR");
-            if (ata && p.PaInStrOnAta && paE.Length != 0) str = str.Concat(paE).ToArray();
+            if (ata && p.PaInStrOnAta && paSegments.Length != 0) str = str.Concat(paSegments).ToArray();
             if (str.Length != 0) plan.Add(new PlannedArea(
                 module.Areas.First(a => a.Name == "STRATEGY"), str));
             var cal = Segments(b, p.Cal, !p.CalWhole, p.Fill, p.IdmSplit, "CAL");

@@ -41,7 +41,7 @@ namespace MelviRo.Maxxforce.Renrimex
         /// <summary>Quét mọi descriptor có seed 0 hoặc FFFFFFFF; không chọn vùng bằng tên phần cứng.</summary>
         internal static ChecksumReport Verify(byte[] b)
         {
-            List<ChecksumDescriptor> owners = new List<ChecksumDescriptor>();
+            List<ChecksumDescriptor> descriptors = new List<ChecksumDescriptor>();
             int n = b.Length;
             for (int p = 0; p + 16 <= n; p += 4)
             {
@@ -68,10 +68,10 @@ namespace MelviRo.Maxxforce.Renrimex
                 if (ranges.Any(r => r.Key <= stored && stored <= r.Value)) continue;
                 uint crc = seed;
                 foreach (var r in ranges) crc = Crc(b, r.Key, r.Value, crc);
-                uint on = U32(b, stored);
-                owners.Add(new ChecksumDescriptor { Offset = "0x" + p.ToString("X6"), Seed = seed.ToString("X8"), Stored = on.ToString("X8"), Computed = crc.ToString("X8"), Ranges = ranges.Count, Bytes = (int)total, Ok = crc == on });
+                uint storedCrc = U32(b, stored);
+                descriptors.Add(new ChecksumDescriptor { Offset = "0x" + p.ToString("X6"), Seed = seed.ToString("X8"), Stored = storedCrc.ToString("X8"), Computed = crc.ToString("X8"), Ranges = ranges.Count, Bytes = (int)total, Ok = crc == storedCrc });
             }
-            return new ChecksumReport { Descriptors = owners.ToArray(), Count = owners.Count, AllOk = owners.Count > 0 && owners.All(d => d.Ok), Summary = owners.Count == 0 ? "không dò được descriptor checksum nào trong file" : owners.Count(d => d.Ok) + "/" + owners.Count + " descriptor đúng" + (owners.All(d => d.Ok) ? "" : " — SAI ở " + string.Join(", ", owners.Where(d => !d.Ok).Select(d => d.Offset + " (file ghi " + d.Stored + ", tính ra " + d.Computed + ")"))) };
+            return new ChecksumReport { Descriptors = descriptors.ToArray(), Count = descriptors.Count, AllOk = descriptors.Count > 0 && descriptors.All(d => d.Ok), Summary = descriptors.Count == 0 ? "không dò được descriptor checksum nào trong file" : descriptors.Count(d => d.Ok) + "/" + descriptors.Count + " descriptor đúng" + (descriptors.All(d => d.Ok) ? "" : " — SAI ở " + string.Join(", ", descriptors.Where(d => !d.Ok).Select(d => d.Offset + " (file ghi " + d.Stored + ", tính ra " + d.Computed + ")"))) };
         }
     }
 
