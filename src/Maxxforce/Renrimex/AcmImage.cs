@@ -67,7 +67,7 @@ namespace MelviRo.Maxxforce.Renrimex {
                     case 0:
                         for (int i = 0; i < len; i++) {
                             long f = upper + off + i; dataBytes++;
-                            bool covered = Enumerable.Any(str, e => f >= e[0] && f <= e[1]);
+                            bool covered = str.Any(e => f >= e[0] && f <= e[1]);
                             // Data outside the profile ranges is only counted for the warning,
                             // never written.
                             if (!covered) { outsideBytes++; continue; }
