@@ -264,8 +264,8 @@ namespace MelviRo.Maxxforce.Renrimex
             string bas = ParseBase(img);
             try
             {
-                byte[] original, fixedBytes; string code; int[][][] lists;
-                lists = ParseLists(img, out original, out fixedBytes, out code);
+                byte[] fixedBytes, original; string code; int[][][] lists;
+                lists = ParseLists(img, out fixedBytes, out original, out code);
                 string[] paths = ParsePaths(img, lists);
                 // Only lists with at least one range are named, each with its range count, using
                 // the same index-to-extension mapping as WriteParse.
@@ -273,12 +273,12 @@ namespace MelviRo.Maxxforce.Renrimex
                     .Select(i => Path.GetFileName(bas + ParseExt[i]) + " (" + lists[i].Length + ")").ToArray();
                 lines.Add("PARSE (TProg): writes " + String.Join(", ", planned)
                     + " next to the file" + (paths.Any(File.Exists) ? " — existing list files are REPLACED" : "") + ".");
-                // Here "original" is what gets written back in WriteParse. When it differs from
-                // fixedBytes, the file on disk would be rewritten.
-                if (original != null && !original.SequenceEqual(fixedBytes))
+                // fixedBytes is what gets written back in WriteParse. When it differs from
+                // original, the file on disk would be rewritten.
+                if (fixedBytes != null && !fixedBytes.SequenceEqual(original))
                     lines.Add("PARSE (TProg): OVERWRITES " + Path.GetFileName(img.SourcePath) + " on disk with the CRC-corrected image ("
                         + code + "). The original bytes are NOT kept — copy the file first if you need it.");
-                else if (original != null)
+                else if (fixedBytes != null)
                     lines.Add("PARSE (TProg): " + Path.GetFileName(img.SourcePath) + " already has the correct CRC — the BIN is not rewritten.");
             }
             catch (Exception ex) { lines.Add("PARSE: " + ex.Message); }
@@ -299,8 +299,8 @@ namespace MelviRo.Maxxforce.Renrimex
             var r = new ParseResult();
             if (!ParseAllowed(img)) { r.Lines.Add("Parse: not used for ACM (TProg 4.11 ACM route has no Parse)."); return r; }
             string bas = ParseBase(img);
-            byte[] original, fixedBytes; string code;
-            int[][][] lists = ParseLists(img, out original, out fixedBytes, out code);
+            byte[] fixedBytes, original; string code;
+            int[][][] lists = ParseLists(img, out fixedBytes, out original, out code);
             // The returned paths are ignored here. The call is kept for its checks, which run
             // before anything is written.
             ParsePaths(img, lists);
@@ -314,21 +314,21 @@ namespace MelviRo.Maxxforce.Renrimex
                 WriteParseAtomic(bas + ParseExt[i], Encoding.ASCII.GetBytes(sb.ToString()));
                 r.Lines.Add("Parse: wrote " + bas + ParseExt[i] + " (" + lists[i].Length + " ranges).");
             }
-            // A null "original" means there is no CRC image to write, so only the list files are
+            // A null fixedBytes means there is no CRC image to write, so only the list files are
             // produced.
-            if (original != null)
-                if (original.SequenceEqual(fixedBytes))
+            if (fixedBytes != null)
+                if (fixedBytes.SequenceEqual(original))
                     r.Lines.Add("Parse: " + img.SourcePath + " already has the correct CRC — not rewritten.");
                 else
                 {
                     // The full path is resolved so that the temporary file and the Replace both
                     // target the same absolute file.
                     string abs = Path.GetFullPath(img.SourcePath);
-                    WriteParseAtomic(abs, original);
-                    r.NewBytes = original;
+                    WriteParseAtomic(abs, fixedBytes);
+                    r.NewBytes = fixedBytes;
                     // The new hash is taken from the bytes just written, so later checks can
                     // compare against the rewritten file.
-                    r.NewSha = EnginePackage.Hash(original);
+                    r.NewSha = EnginePackage.Hash(fixedBytes);
                     r.Lines.Add("Parse: OVERWROTE " + abs + " with the CRC-corrected image (" + code + ").");
                 }
             return r;
