@@ -181,19 +181,19 @@ namespace MelviRo.Maxxforce.Renrimex
         void ApplyRecovery()
         {
             if (target == null || image == null) return;
-            RecoveryNote piggy = LoadRecoveryNote();
+            RecoveryNote note = LoadRecoveryNote();
             // The checkbox alone is not enough: recovery is off whenever RecoveryPossible fails,
             // even if the box is checked.
             target.Recovery = recovery.Checked && RecoveryPossible;
             // The serial comes only from the saved note. With no note, recovery continues with a
             // null serial, and the warnings point that out.
-            target.RecoverySerialHex = target.Recovery ? (piggy != null ? piggy.SerialHex : null) : null;
+            target.RecoverySerialHex = target.Recovery ? (note != null ? note.SerialHex : null) : null;
             // The block reason is recomputed after the recovery flags change, because Check takes
             // them into account.
             target.WriteBlockReason = VehicleTarget.Check(target, image);
             if (target.Recovery)
-                Append("Interrupted-session recovery: " + (piggy != null
-                        ? "bound to serial " + piggy.SerialHex + " from failed session " + piggy.Utc + " (file " + piggy.Calibration + ")"
+                Append("Interrupted-session recovery: " + (note != null
+                        ? "bound to serial " + note.SerialHex + " from failed session " + note.Utc + " (file " + note.Calibration + ")"
                         : "NO failed-session serial is available on this computer — select only after verifying the exact ECM") +
                     ". Software ID and missing-RPM checks are bypassed; nonzero RPM, invalid NAME and file SHA checks remain." +
                     (target.WriteBlockReason == null ? "" : " Still blocked: " + target.WriteBlockReason));
@@ -287,7 +287,7 @@ namespace MelviRo.Maxxforce.Renrimex
             }
             // Example: 11.80 V is below 12.0 V and triggers the power-supply warning. An unknown
             // voltage gets its own warning instead.
-            if (c.BatteryVolts != null && c.BatteryVolts < 12) w.Add("Battery " + c.BatteryVolts.Value.ToString("0.00") + " V is below " + 12.0.ToString("0.0") + " V — connect a suitable power supply before programming. A voltage drop can damage the ECM.");
+            if (c.BatteryVolts != null && c.BatteryVolts < FlashConfirmForm.BatteryWarnVolts) w.Add("Battery " + c.BatteryVolts.Value.ToString("0.00") + " V is below " + FlashConfirmForm.BatteryWarnVolts.ToString("0.0") + " V — connect a suitable power supply before programming. A voltage drop can damage the ECM.");
             else if (c.BatteryVolts == null) w.Add("Battery voltage (PGN 65271) is unavailable — verify the power supply before programming.");
             if (parse.Checked && parse.Enabled) w.AddRange(ParsePreview(img));
             string sidecar = SidecarWarning(img);
@@ -399,14 +399,14 @@ namespace MelviRo.Maxxforce.Renrimex
                 }
                 else
                 {
-                    string tpRoute = TprogRouteBlock(recognition);
+                    string routeBlock = TprogRouteBlock(recognition);
                     // The raw bytes are kept for the TProg route only when no route block applies,
                     // so that the ECM-type selection can build the plan later.
-                    if (tpRoute == null) KeepTprogSource(path, zip ? zipped : null, zip ? zipped.Bytes : ReadImage(path));
-                    state.Text = tpRoute != null
-                        ? "IDENTIFICATION ONLY — " + tpRoute
+                    if (routeBlock == null) KeepTprogSource(path, zip ? zipped : null, zip ? zipped.Bytes : ReadImage(path));
+                    state.Text = routeBlock != null
+                        ? "IDENTIFICATION ONLY — " + routeBlock
                         : "No RenriMex content plan. Select the ECM type from the ECM label (ECM / module): Classic builds the TProg 4.11 plan for that type.";
-                    identity.Text = tpRoute != null
+                    identity.Text = routeBlock != null
                         ? "File identified above. This version has no ECM read/write route for this file."
                         : "TProg-style route: choose the ECM type and Connection (CAN / ATA) first.";
                 }
