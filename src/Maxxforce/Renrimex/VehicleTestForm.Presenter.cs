@@ -138,7 +138,7 @@ internal sealed partial class VehicleTestForm : Form {
   ComboBox c=new ComboBox {DropDownStyle=ComboBoxStyle.DropDownList, Name="EcmType"};
   c.Items.Add(EcmTypeCue);
   foreach(string t in TprogModules) // label for the operator; the value stays the module name
-   c.Items.Add(Array.IndexOf(EcmTypes,t)>=0?(object)t:t+NoRouteTag);
+   c.Items.Add(Array.IndexOf(EcmTypes,t)>=0?t:t+NoRouteTag);
   c.SelectedIndex=0; c.MaxDropDownItems=c.Items.Count;
   // The Tag predicate marks index 0 (the cue) and every entry carrying NoRouteTag.
   c.Tag=new Predicate<int>(i=>i==0 || (i>0 && i<c.Items.Count && ((string)c.Items[i]).EndsWith(NoRouteTag)));
