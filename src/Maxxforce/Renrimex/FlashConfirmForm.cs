@@ -118,14 +118,14 @@ namespace MelviRo.Maxxforce.Renrimex
             ok.AutoSize = true;
             ok.Padding = new Padding(10, 4, 10, 4);
             ok.DialogResult = DialogResult.OK;
-            ok.BackColor = Color.FromArgb(165, 69, 19);
+            ok.BackColor = Amber;
             ok.ForeColor = Color.White;
             ok.FlatStyle = FlatStyle.Flat;
             // Colours follow the enabled state because a flat button keeps its red look when
             // disabled unless it is repainted.
             ok.EnabledChanged += (a, b) =>
             {
-                ok.BackColor = ok.Enabled ? Color.FromArgb(165, 69, 19) : Color.FromArgb(219, 226, 232);
+                ok.BackColor = ok.Enabled ? Amber : Color.FromArgb(219, 226, 232);
                 ok.ForeColor = ok.Enabled ? Color.White : Color.FromArgb(99, 113, 122);
             };
             // Starts disabled so Enter through AcceptButton cannot confirm before the code is
