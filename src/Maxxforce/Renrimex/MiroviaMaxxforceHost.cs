@@ -26,7 +26,7 @@ namespace MelviRo.Maxxforce.Renrimex {
             view = new VehicleTestForm(dataRoot, false, null);
             view.HostSetPalette(HostPalette);
             view.HostPermission = () => active && permission();
-            view.HostBusyChanged = value => { var busy = BusyChanged; if (busy != null) busy(value); };
+            view.HostBusyChanged = value => { var handler = BusyChanged; if (handler != null) handler(value); };
             view.TopLevel = false; view.FormBorderStyle = FormBorderStyle.None; view.MinimumSize = Size.Empty; view.AutoScaleMode = AutoScaleMode.None; view.Dock = DockStyle.Fill; Controls.Add(view);
             // Show then Hide creates the form's handle up front, so later calls made on the view
             // have a window to act on.

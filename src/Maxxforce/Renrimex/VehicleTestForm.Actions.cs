@@ -306,7 +306,7 @@ namespace MelviRo.Maxxforce.Renrimex {
 
         ConnectOutcome RunConnect(VehicleAdapter[] candidates, string speed, System.Threading.CancellationToken ct) {
             var c = new ConnectOutcome();
-            var log = new List<object>();
+            var probes = new List<object>();
             using (var journal = new VehicleJournal(root)) {
                 c.Folder = journal.Folder;
                 // The session folder is posted to the UI at once, so the log location is visible
@@ -314,10 +314,10 @@ namespace MelviRo.Maxxforce.Renrimex {
                 BeginInvoke(new Action(delegate { sessionFolder = journal.Folder; logPath.Text = journal.Folder; }));
                 foreach (var candidate in candidates) {
                     if (ct.IsCancellationRequested) { c.Stop = "Stopped at operator request."; break; }
-                    var err = TryConnect(candidate, speed, journal, ct, c, log);
+                    var err = TryConnect(candidate, speed, journal, ct, c, probes);
                     // Code 136 at a non-default speed is retried once on the same adapter using
                     // plain J1939.
-                    if (err == 136 && speed != "J1939" && c.Stop == null) err = TryConnect(candidate, "J1939", journal, ct, c, log);
+                    if (err == 136 && speed != "J1939" && c.Stop == null) err = TryConnect(candidate, "J1939", journal, ct, c, probes);
                     // Success, or a stop already recorded in c, ends the loop. Later candidates
                     // are not probed.
                     if (err == 0 || c.Stop != null) break;
@@ -331,7 +331,7 @@ namespace MelviRo.Maxxforce.Renrimex {
                 // succeeds, fails or is stopped. This path never writes to or resets the ECU.
                 journal.Save("connect.json", new { Version, RequestedAt = DateTime.UtcNow.ToString("o"), Mode = "connect-identify", RequestedSpeed = speed,
                     Candidates = Array.ConvertAll(candidates, delegate(VehicleAdapter c2) { return c2.ToString(); }),
-                    Probes = log, Adapter = c.Adapter == null ? null : c.Adapter.ToString(), Protocol = c.Protocol, Bus = c.Bus, StopReason = c.Stop, Error = c.Error, WroteEcu = false, ResetEcu = false });
+                    Probes = probes, Adapter = c.Adapter == null ? null : c.Adapter.ToString(), Protocol = c.Protocol, Bus = c.Bus, StopReason = c.Stop, Error = c.Error, WroteEcu = false, ResetEcu = false });
             }
             return c;
         }

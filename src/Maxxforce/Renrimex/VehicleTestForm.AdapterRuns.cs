@@ -165,8 +165,8 @@ namespace MelviRo.Maxxforce.Renrimex
             if (o.Bus != null) o.Log.Add("  Nghe " + o.Bus.ListenedMs + " ms: " + o.Bus.Frames + " frames from " + o.Bus.Sources.Length + " addresses (" + string.Join(", ", o.Bus.Sources.Select(s => "0x" + s.ToString("X2"))) + ")" + (o.Bus.OddFrames > 0 ? ", " + o.Bus.OddFrames + " foreign frames" : "") + ".");
             // The fallback runs only when J1939 produced no calibration code, the adapter declares
             // a J1708 protocol, and the user has not cancelled.
-            bool have = o.Bus != null && o.Bus.Ecm != null && (o.Bus.Ecm.Calibration != null);
-            if (a.J1708Protocol != null && !ct.IsCancellationRequested && !have)
+            bool haveCalibration = o.Bus != null && o.Bus.Ecm != null && (o.Bus.Ecm.Calibration != null);
+            if (a.J1708Protocol != null && !ct.IsCancellationRequested && !haveCalibration)
             {
                 Status("No J1939 code — reading ECM identity over J1708…");
                 o.Log.Add("  J1939 returned no engine code; reading identity over " + a.J1708Protocol + " (read-only, SAE J1587 requests).");
