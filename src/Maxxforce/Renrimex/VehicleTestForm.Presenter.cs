@@ -15,7 +15,7 @@ using MelviRo.Standalone.Preflight;
 
 namespace MelviRo.Maxxforce.Renrimex {
 internal sealed partial class VehicleTestForm : Form {
- // Installed presenter workspace for the redesigned Maxxforce module.
+ // Presenter workspace of the Maxxforce module.
 
  void MxTexts() {
   MxSet(scan,"Rescan"); MxSet(connect,"Check adapter"); MxSet(pick,"Load file");
