@@ -219,7 +219,7 @@ namespace MelviRo.Maxxforce.Renrimex
             /// <summary>
             /// Null means the image on disk was left unchanged, and NewSha is then also unset.
             /// </summary>
-            internal byte[] NewBytes;   // set only when the file was actually (rewritten) with a fixed CRC
+            internal byte[] NewBytes;   // set only when the file was actually rewritten with a fixed CRC
             internal string NewSha;
             internal List<string> Lines = new List<string>();
         }
