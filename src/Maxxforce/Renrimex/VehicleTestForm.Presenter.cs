@@ -116,8 +116,8 @@ internal sealed partial class VehicleTestForm : Form {
   MaxxFileInspection inspection=mxFileInspection;
   list.Add(new KeyValuePair<string,string>("File module",inspection==null?null:(inspection.Module??"NOT IDENTIFIED")));
   list.Add(new KeyValuePair<string,string>("ECM type",image==null?null:(EcmTypeOf(image.Module.Name)??"NO CLASSIC ROUTE")+" ("+image.Module.Name+")"));
-  if(image!=null && image.Module.Tprog!=null){ TprogProfile p=image.Module.Tprog; string u=((string)protocol.SelectedItem)=="ATAHS"?" · ATAHS":(((string)protocol.SelectedItem)=="J1939:Baud=1000"?" · 1M":(p.Uds?" · UDS (ISO-TP)":""));
-   list.Add(new KeyValuePair<string,string>("Route","TProg 4.11 · "+(image.TprogAta?"ATA (J1708) MID 0x"+p.Mid.ToString("X2"):"CAN PGN 0x"+p.Pgn.ToString("X4")+" → 0x"+p.Address.ToString("X2"))+u));
+  if(image!=null && image.Module.Tprog!=null){ TprogProfile p=image.Module.Tprog; string routeSuffix=((string)protocol.SelectedItem)=="ATAHS"?" · ATAHS":(((string)protocol.SelectedItem)=="J1939:Baud=1000"?" · 1M":(p.Uds?" · UDS (ISO-TP)":""));
+   list.Add(new KeyValuePair<string,string>("Route","TProg 4.11 · "+(image.TprogAta?"ATA (J1708) MID 0x"+p.Mid.ToString("X2"):"CAN PGN 0x"+p.Pgn.ToString("X4")+" → 0x"+p.Address.ToString("X2"))+routeSuffix));
    if(image.TprogCrc!=null)list.Add(new KeyValuePair<string,string>("CRC (TProg)",image.TprogCrc));
    if(p.NameCheck)list.Add(new KeyValuePair<string,string>("BIN name",image.TprogBinName+(image.TprogNameOk?" — found in file":" — NOT in file"))); }
   // The overwrite note appears only for a BIN on disk whose profile has a CRC T basis and whose
@@ -153,9 +153,9 @@ internal sealed partial class VehicleTestForm : Form {
   ecmType.SelectedIndexChanged+=delegate{
    // Any change of ECM type withdraws the operator's authorization, which must be given again for
    // the new pairing.
-   ready.Checked=false; string before=SelectedEcmType; SyncProtocols();
+   ready.Checked=false; string chosen=SelectedEcmType; SyncProtocols();
    if(tprogBytes!=null)RebuildTprog(true);
-   Append(before==null?"ECM type cleared.":!SelectedEcmTypeHasRoute?"ECM type selected: "+before+" — Classic has no programming route for this type yet.":"ECM type selected: "+before+(image==null?"":" · file needs "+(EcmTypeOf(image.Module.Name)??image.Module.Name))+".");
+   Append(chosen==null?"ECM type cleared.":!SelectedEcmTypeHasRoute?"ECM type selected: "+chosen+" — Classic has no programming route for this type yet.":"ECM type selected: "+chosen+(image==null?"":" · file needs "+(EcmTypeOf(image.Module.Name)??image.Module.Name))+".");
    UpdateReadyText(); RefreshButtons();
   };
   // Protocol changes made by SyncProtocols itself are ignored here.
@@ -277,8 +277,8 @@ internal sealed partial class VehicleTestForm : Form {
   if(image.Module.Tprog!=null && protoAta!=image.TprogAta)return "Connection changed after the plan was built — select the ECM type again to rebuild the plan.";
   if(image.Module.Tprog==null && protoAta)return selected+" programs over CAN (J1939) in Classic — select a J1939 connection.";
   // The offered rate is blocked when the adapter or profile cannot supply it.
-  string range=TprogSpeed.Block(proto,(adapter.SelectedItem as VehicleAdapter)?.Api,image.Module.Tprog);
-  if(range!=null)return range;
+  string speedBlock=TprogSpeed.Block(proto,(adapter.SelectedItem as VehicleAdapter)?.Api,image.Module.Tprog);
+  if(speedBlock!=null)return speedBlock;
   string fromEcm=target==null?null:EcmTypeOf(target.Module);
   // A mismatch counts only when the truck's ECM reports a known type. An unreported or unmapped
   // module does not block here.
