@@ -462,7 +462,7 @@ namespace MelviRo.Maxxforce.Renrimex
             var match = System.Text.RegularExpressions.Regex.Match(reason, @"^Mã trên ECM (\S+) khác file (\S+)\. Bản test chỉ ghi lại cùng mã\.$");
             if (match.Success)
             {
-                string module, ecmApp = CodeLibrary.EcmApplication(match.Groups[1].Value, out module);
+                string how, ecmApp = CodeLibrary.EcmApplication(match.Groups[1].Value, out how);
                 string fileApp = recognition == null ? null : recognition.EngineApplication;
                 return "ECM code " + match.Groups[1].Value + (ecmApp != null ? " (" + ecmApp + ")" : "") + " differs from file " + match.Groups[2].Value + (fileApp != null ? " (" + fileApp + ")" : "")
                     + (ecmApp != null && fileApp != null && !CodeLibrary.SameApplication(ecmApp, fileApp) ? " — a different engine application" : "") + ". This version only re-programs the same code.";
