@@ -166,8 +166,8 @@ namespace MelviRo.Maxxforce
         private static RecognitionResult ZeroFillImage(byte[] b)
         {
             if (b.Length < 0x840100 || !NavCatalog.HexAt(b, 0x20000, "9ABCDEF0") || !AllByte(b, 0, 0x20000, 0)) return null;
-            var code = Ascii(b, 0x20010, 16);
-            if (code != Ascii(b, 0x20020, 16) || code != Ascii(b, 0x20030, 16) || !NavCatalog.HexAt(b, 0x400000, "4840000260000000")) return null;
+            var strategy = Ascii(b, 0x20010, 16);
+            if (strategy != Ascii(b, 0x20020, 16) || strategy != Ascii(b, 0x20030, 16) || !NavCatalog.HexAt(b, 0x400000, "4840000260000000")) return null;
             var cands = new List<Tuple<ContentRule, string, bool>>();
             foreach (var r in NavCatalog.Current.Rules)
             {
@@ -181,7 +181,7 @@ namespace MelviRo.Maxxforce
                     // A code counts only as "P" plus 7 upper-case letters or digits, repeated 16
                     // bytes later.
                     if (!Regex.IsMatch(candidate, @"\AP[A-Z0-9]{7}\z", RegexOptions.CultureInvariant) || candidate != Ascii(b, at + 16, 8)) continue;
-                    var full = r.Strategy == code && NavCatalog.HexAt(b, 0x840046, r.HeaderHex)
+                    var full = r.Strategy == strategy && NavCatalog.HexAt(b, 0x840046, r.HeaderHex)
                         && NavCatalog.HexAt(b, 0x20048, r.Table1Hex) && NavCatalog.HexAt(b, r.Table2Offset, r.Table2Hex);
                     cands.Add(Tuple.Create(r, candidate, full));
                 }
@@ -195,7 +195,7 @@ namespace MelviRo.Maxxforce
             var result = new RecognitionResult
             {
                 RuleVersion = Data.Version,
-                StrategyId = code,
+                StrategyId = strategy,
                 FileKind = "Full-image BIN with unused bytes 00 (NAV / TProg images use FF), " + tailBytes.ToString() + "-byte tail",
                 FileOrigin = "Layout recognized from the content (00 fill + tail); not inferred from the file name or extension."
             };
