@@ -58,7 +58,7 @@ namespace MelviRo.FlashUi {
                 input.BackColor = frame.BackColor = Colors().Input; input.ForeColor = Colors().Text; frame.Invalidate();
             });
             sizing.Add(() => {
-                frame.Scale = Scale; input.Font = Font(14F, false, input is TextBox && ((TextBox)input).Name == "HexInput");
+                frame.Scale = Scale; input.Font = Font(14F, false, input is TextBox && input.Name == "HexInput");
                 if (input is ComboBox) ((ComboBox)input).ItemHeight = (int)(23 * Scale);
                 frame.Margin = new Padding(0, (int)(6 * Scale), 0, (int)(6 * Scale)); frame.PerformLayout();
             });
