@@ -65,7 +65,7 @@ namespace MelviRo.Maxxforce.Renrimex
             }
             bool native = hs && TprogSpeed.NativeAtahs(api);
             return new TpWire { Name = hs ? "ATAHS" : "J1708", Ata = true, HighSpeed = hs,
-                Pgn = J1708Pgn, Destination = mid, Source = 0xB6, Seed = 0xCFA7,
+                Pgn = J1708Pgn, Destination = mid, Source = Rp1210J1708Channel.ToolMid, Seed = 0xCFA7,
                 H1 = 0x39, H2 = 0x37, EnterSub = hs && !TprogSpeed.IsIc(api) ? (byte)0x7D : (byte)0x09,
                 ModeStatus = 2, Short = true, TransferBytes = 100, TransferPrefix = 4,
                 ConnectProtocol = TprogSpeed.ChannelProtocol(protocol ?? TprogSpeed.Ata, api),
