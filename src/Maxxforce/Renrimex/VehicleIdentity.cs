@@ -271,8 +271,8 @@ namespace MelviRo.Maxxforce.Renrimex
             if (client < 0 || client > 127) { r.Error = Rp1210Codes.Explain(api, client); api.Dispose(); return r; }
             try
             {
-                short mode = api.Command(3, client, new byte[0]);
-                journal.Record("J1708_SendCommand", new { command = 3, status = mode }, true);
+                short status = api.Command(3, client, new byte[0]);
+                journal.Record("J1708_SendCommand", new { command = 3, status }, true);
                 long deadline = listenMs, nextAsk = 0; int asks = 0;
                 while (clock.ElapsedMilliseconds < deadline)
                 {
