@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 namespace MelviRo.Maxxforce.Renrimex {
     internal sealed class TprogProfile {
         /// <summary>
