@@ -15,8 +15,9 @@ namespace MelviRo.Maxxforce.Renrimex {
         short client = -1;
         bool disposed;
         /// <summary>
-        /// Connect failure or any rejected setup command disposes the channel before rethrowing, so
-        /// the driver client is never left open.
+        /// Connect failure or an exception from a setup command disposes the channel before
+        /// rethrowing, so the driver client is never left open; a setup command's error code is only
+        /// logged.
         /// </summary>
         internal Rp1210J1708Channel(IRp1210Api api, short device, VehicleJournal journal, Func<long> testClock = null, string protocol = null) {
             this.api = api;
