@@ -8,10 +8,10 @@ namespace MelviRo.Maxxforce
 {
     internal static class FlashAccess
     {
+        internal const string Reason = "FLASH HỘP THẬT ĐÃ KHÓA. Bản 0.4.0 có luồng RenriMex chạy với ECM mô phỏng; chưa có kiểm chứng trên hộp thật.";
         /// <summary>
         /// Always false: launching a flash is locked no matter what state the program is in.
         /// </summary>
-        internal const string Reason = "FLASH HỘP THẬT ĐÃ KHÓA. Bản 0.4.0 có luồng RenriMex chạy với ECM mô phỏng; chưa có kiểm chứng trên hộp thật.";
         internal static bool CanLaunch { get { return false; } }
         internal static void RequireLaunch()
         {
